@@ -36,6 +36,15 @@ namespace NetRescue.Network
             };
         }
 
+        /// <summary>
+        /// NETRESCUE_PROBE_HOST, when set, replaces the public servers and sites that the resolve,
+        /// internet and web checks reach.
+        /// </summary>
+        private static string ProbeHost
+        {
+            get { return Environment.GetEnvironmentVariable("NETRESCUE_PROBE_HOST"); }
+        }
+
         public async Task<DiagnosticReport> RunAsync(IProgress<DiagnosticItem> progress = null, CancellationToken cancellationToken = default(CancellationToken))
         {
             // The snapshot is collected once, before any check runs, so every check judges the
@@ -250,7 +259,7 @@ namespace NetRescue.Network
 
         private static async Task EvaluateResolveAsync(DiagnosticItem item, NetworkSnapshot snapshot, CancellationToken cancellationToken)
         {
-            const string target = "www.baidu.com";
+            string target = ProbeHost ?? "www.baidu.com";
             var result = await ConnectivityProbe.ResolveAsync(target, cancellationToken: cancellationToken);
             // Success alone isn't enough. ResolveAsync keeps only IPv4, so an IPv6-only answer has
             // no address to show and fails here.
@@ -268,6 +277,10 @@ namespace NetRescue.Network
         {
             // 依次尝试多个公共 DNS，任意一个通了就认为外网可达。
             var targets = new[] { "223.5.5.5", "119.29.29.29", "114.114.114.114" };
+            if (ProbeHost != null)
+            {
+                targets = new[] { ProbeHost };
+            }
             var errors = new List<string>();
             // Targets are tried one after another with the default 3000 ms each, so a fully
             // offline network takes about 9 s before the Error.
@@ -296,7 +309,7 @@ namespace NetRescue.Network
                 item.Detail = "外网不通，未执行网页访问测试。";
                 return;
             }
-            var result = await ConnectivityProbe.HttpAsync("http://www.baidu.com/", cancellationToken: cancellationToken);
+            var result = await ConnectivityProbe.HttpAsync(ProbeHost != null ? "http://" + ProbeHost + "/" : "http://www.baidu.com/", cancellationToken: cancellationToken);
             // 2xx and 3xx count as working. Other codes mean the server did answer, so they give
             // only a Warning.
             if (result.Success && result.StatusCode >= 200 && result.StatusCode < 400)

@@ -159,7 +159,7 @@ namespace NetRescue.Network
         private static void ApplyOutcome(RepairStep step, StepOutcome outcome)
         {
             // Skipped takes precedence over Success because skip outcomes set both.
-            step.Status = outcome.Skipped ? CheckStatus.Skipped : (outcome.Success ? CheckStatus.Success : CheckStatus.Error);
+            step.Status = outcome.Skipped ? CheckStatus.Skipped : (outcome.Success ? CheckStatus.Ok : CheckStatus.Error);
             step.Message = outcome.Message;
         }
     }

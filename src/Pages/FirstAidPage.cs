@@ -445,6 +445,15 @@ namespace NetRescue.Pages
             _fixButton.Text = busy ? (repairing ? "正在急救…" : "正在检测…") : "立即急救";
         }
 
+        /// <summary>Ticks the check boxes the startup switches mirror.</summary>
+        public void ApplyOptions(RepairOptions options)
+        {
+            _optDns.Checked = options.FixDns;
+            _optRestart.Checked = options.RestartAdapter;
+            _optIp.Checked = options.ResetIpToDhcp;
+            _optDeep.Checked = options.Deep;
+        }
+
         /// <summary>
         /// A new snapshot of the checkboxes is built on each read, so later clicks do not change an
         /// instance already handed out.

@@ -59,7 +59,8 @@ internal sealed class CheckListView : ScrollableControl
 
     public CheckListView()
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        // Selectable so that a click gives it focus and the mouse wheel scrolls it.
+        SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.Selectable, true);
         AutoScroll = true;
         BackColor = Theme.Card;
     }
@@ -72,6 +73,12 @@ internal sealed class CheckListView : ScrollableControl
     }
 
     public void InvalidateAll() => Invalidate();
+
+    protected override void OnMouseDown(MouseEventArgs e)
+    {
+        base.OnMouseDown(e);
+        Focus();
+    }
 
     protected override void OnMouseClick(MouseEventArgs e)
     {

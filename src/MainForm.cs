@@ -213,10 +213,10 @@ internal sealed class MainForm : Form
         {
             var progress = new Progress<DiagnosticItem>(_diagnose.UpdateItem);
             var report = await Task.Run(() => new DiagnosticsEngine().RunAsync(progress, _closing.Token));
+            if (_lastReport == null) _firstAid.SetPlan(RepairCatalog.Create(_firstAid.CurrentOptions));
             _lastReport = report;
             _diagnose.ShowReport(report);
             _firstAid.ShowReport(report);
-            _firstAid.SetPlan(RepairCatalog.Create(_firstAid.CurrentOptions));
             _networkInfo.ShowSnapshot(report.Snapshot);
         }
         catch (OperationCanceledException)

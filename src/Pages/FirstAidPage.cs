@@ -388,6 +388,7 @@ namespace NetRescue.Pages
             _planSubtitle.Text = steps.Count == 0
                 ? "等待检测完成…"
                 : string.Format("共 {0} 项 · 按顺序执行，可随时停止", steps.Count);
+            _planSubtitle.ForeColor = Theme.TextMuted;
             // Steps already Skipped when the plan is set do not count toward progress. For
             // example, 5 steps with 2 skipped show "0 / 3".
             int actionable = steps.Count(s => s.Status != CheckStatus.Skipped);

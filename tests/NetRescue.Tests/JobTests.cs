@@ -35,7 +35,12 @@ public class JobTests
     [Fact]
     public void Start_WithAutofix_RunsFirstAidToItsSummary()
     {
-        Ui.RunMainForm(new[] { "--autofix" }, form => Ui.AllControls(form).OfType<FirstAidPage>().Single().FinishedStepCount == 11);
+        // The check after the run ends with the window idle again; the run's results stay.
+        Ui.RunMainForm(new[] { "--autofix" }, form =>
+        {
+            var page = Ui.AllControls(form).OfType<FirstAidPage>().Single();
+            return Ui.AllControls(page).OfType<ModernButton>().Single(b => b.Text == "重新检测").Enabled && page.FinishedStepCount == 11;
+        });
     }
 
     [Fact]

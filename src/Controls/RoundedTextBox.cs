@@ -66,6 +66,7 @@ internal sealed class RoundedTextBox : Control
         _textBox.KeyDown += (_, e) => InputKeyDown?.Invoke(this, e);
 
         Controls.Add(_textBox);
+        LayoutTextBox();
     }
 
     public override string Text
@@ -127,7 +128,7 @@ internal sealed class RoundedTextBox : Control
     private void LayoutTextBox()
     {
         // Setting Height in the constructor fires OnResize before _textBox is assigned, so this
-        // runs once with null.
+        // runs once with null; the constructor lays the box out again once it is added.
         if (_textBox == null)
             return;
 

@@ -116,6 +116,16 @@ public class RuleTests
     }
 
     [Fact]
+    public void RoundedTextBox_AtItsDefaultSize_PlacesTheInputInsideTheFrame()
+    {
+        Ui.Run(() =>
+        {
+            using var box = new RoundedTextBox();
+            Assert.Equal((12, 216), (box.InnerTextBox.Left, box.InnerTextBox.Width));
+        });
+    }
+
+    [Fact]
     public void Pages_OfferActionsOnlyWhereTheyApply()
     {
         Ui.Run(() =>

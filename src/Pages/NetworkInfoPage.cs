@@ -209,8 +209,9 @@ namespace NetRescue.Pages
 
         protected override void OnDrawItem(DrawItemEventArgs e)
         {
-            // Index is -1 when the list has no items.
-            if (e.Index < 0) return;
+            // Index is -1 when the list has no items, and can be past the end right after the
+            // list is cleared or shrunk.
+            if (e.Index < 0 || e.Index >= Items.Count) return;
             var g = e.Graphics;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             using (var background = new SolidBrush(BackColor))
@@ -224,7 +225,7 @@ namespace NetRescue.Pages
                     g.FillPath(brush, path);
 
             // Non-adapter items such as the placeholder messages are drawn as one muted line.
-            if (e.Index >= Items.Count || !(Items[e.Index] is AdapterInfo adapter))
+            if (!(Items[e.Index] is AdapterInfo adapter))
             {
                 TextRenderer.DrawText(g, Items[e.Index]?.ToString() ?? string.Empty, _detailFont, row, Theme.TextMuted, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 return;

@@ -10,9 +10,10 @@ internal static class TaskExtensions
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // When the caller's token is cancelled, the delay ends early and this reports
-        // TimeoutException rather than OperationCanceledException.
+        // OperationCanceledException rather than TimeoutException.
         if (await Task.WhenAny(task, Task.Delay(timeout, timeoutSource.Token)).ConfigureAwait(false) != task)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             throw new TimeoutException();
         }
 
@@ -26,6 +27,7 @@ internal static class TaskExtensions
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         if (await Task.WhenAny(task, Task.Delay(timeout, timeoutSource.Token)).ConfigureAwait(false) != task)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             throw new TimeoutException();
         }
 
@@ -46,7 +48,8 @@ internal static class ProcessExtensions
         if (process.HasExited) completion.TrySetResult(true);
         if (cancellationToken.CanBeCanceled)
         {
-            cancellationToken.Register(() => completion.TrySetCanceled());
+            var registration = cancellationToken.Register(() => completion.TrySetCanceled());
+            completion.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         }
 
         return completion.Task;

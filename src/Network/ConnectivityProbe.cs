@@ -133,6 +133,10 @@ namespace NetRescue.Network
                     stopwatch.Stop();
                     return new HttpOutcome(false, 0, stopwatch.ElapsedMilliseconds, "访问超时");
                 }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     stopwatch.Stop();

@@ -89,7 +89,7 @@ namespace NetRescue.Network
                 stopwatch.Stop();
                 // Only IPv4 addresses are kept, with duplicates removed. A host with only IPv6
                 // records gives Success with an empty list, which callers must check.
-                var text = addresses.Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(a => a.ToString()).Distinct().ToArray();
+                var text = addresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).Distinct().ToArray();
                 return new DnsOutcome(true, text, stopwatch.ElapsedMilliseconds, string.Empty);
             }
             catch (OperationCanceledException)

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -51,7 +53,7 @@ namespace NetRescue.Network
                     Id = "dns-auto",
                     Title = "修复 DNS 设置",
                     Description = "将自动获取 IP 的网卡 DNS 恢复为自动获取",
-                    Execute = options.FixDns ? (Func<RepairContext, CancellationToken, Task<StepOutcome>>)RepairActions.DnsAutoAsync : null,
+                    Execute = options.FixDns ? RepairActions.DnsAutoAsync : null,
                     Status = options.FixDns ? CheckStatus.Pending : CheckStatus.Skipped,
                     Message = options.FixDns ? "待处理" : "未勾选"
                 },
@@ -81,7 +83,7 @@ namespace NetRescue.Network
                     Id = "restart-adapter",
                     Title = "重启网卡",
                     Description = "禁用并重新启用主网卡，重新进行链路协商",
-                    Execute = options.RestartAdapter ? (Func<RepairContext, CancellationToken, Task<StepOutcome>>)RepairActions.RestartAdapterAsync : null,
+                    Execute = options.RestartAdapter ? RepairActions.RestartAdapterAsync : null,
                     Status = options.RestartAdapter ? CheckStatus.Pending : CheckStatus.Skipped,
                     Message = options.RestartAdapter ? "待处理" : "未勾选（会短暂断网）"
                 },
@@ -90,7 +92,7 @@ namespace NetRescue.Network
                     Id = "reset-winsock",
                     Title = "重置 Winsock 协议栈",
                     Description = "清理异常的 LSP/分层服务提供程序",
-                    Execute = options.Deep ? (Func<RepairContext, CancellationToken, Task<StepOutcome>>)RepairActions.ResetWinsockAsync : null,
+                    Execute = options.Deep ? RepairActions.ResetWinsockAsync : null,
                     Deep = true,
                     NeedsRestart = true,
                     Status = options.Deep ? CheckStatus.Pending : CheckStatus.Skipped,
@@ -101,7 +103,7 @@ namespace NetRescue.Network
                     Id = "reset-tcpip",
                     Title = "重置 TCP/IP 协议栈",
                     Description = "将 IPv4/IPv6 协议栈恢复为系统初始状态",
-                    Execute = options.Deep ? (Func<RepairContext, CancellationToken, Task<StepOutcome>>)RepairActions.ResetTcpipAsync : null,
+                    Execute = options.Deep ? RepairActions.ResetTcpipAsync : null,
                     Deep = true,
                     NeedsRestart = true,
                     Status = options.Deep ? CheckStatus.Pending : CheckStatus.Skipped,
@@ -112,7 +114,7 @@ namespace NetRescue.Network
                     Id = "reset-firewall",
                     Title = "重置防火墙规则",
                     Description = "将 Windows 防火墙恢复为默认策略",
-                    Execute = options.Deep ? (Func<RepairContext, CancellationToken, Task<StepOutcome>>)RepairActions.ResetFirewallAsync : null,
+                    Execute = options.Deep ? RepairActions.ResetFirewallAsync : null,
                     Deep = true,
                     Status = options.Deep ? CheckStatus.Pending : CheckStatus.Skipped,
                     Message = options.Deep ? "待处理" : "未开启深度修复"
@@ -391,7 +393,7 @@ namespace NetRescue.Network
 
                 // The state is queried fresh, because earlier steps may have changed what the
                 // snapshot recorded.
-                ServiceState current = Services.ServiceHelper.Query(service.Name, service.DisplayName);
+                ServiceState current = ServiceHelper.Query(service.Name, service.DisplayName);
                 // Start type 4 is disabled and 3 is manual. A running service is left alone unless
                 // it is disabled. A running but disabled one is still set to automatic.
                 if (current.Running && current.StartType != 4)
@@ -404,10 +406,10 @@ namespace NetRescue.Network
                 }
                 if (current.StartType == 4)
                 {
-                    Services.ServiceHelper.TrySetAutomatic(service.Name);
+                    ServiceHelper.TrySetAutomatic(service.Name);
                 }
-                Services.ServiceHelper.TryStart(service.Name);
-                ServiceState after = Services.ServiceHelper.Query(service.Name, service.DisplayName);
+                ServiceHelper.TryStart(service.Name);
+                ServiceState after = ServiceHelper.Query(service.Name, service.DisplayName);
                 if (after.Running)
                 {
                     started++;
@@ -604,20 +606,19 @@ namespace NetRescue.Network
         {
             try
             {
-                System.Net.NetworkInformation.NetworkInterface target = System.Net.NetworkInformation.NetworkInterface
-                    .GetAllNetworkInterfaces().FirstOrDefault(n => n.Id == id);
+                NetworkInterface target = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.Id == id);
                 if (target == null)
                 {
                     return null;
                 }
-                System.Net.NetworkInformation.UnicastIPAddressInformation v4 = target.GetIPProperties().UnicastAddresses
-                    .FirstOrDefault(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                UnicastIPAddressInformation v4 = target.GetIPProperties().UnicastAddresses
+                    .FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
                 return new AdapterInfo
                 {
                     Id = target.Id,
                     Name = target.Name,
                     Description = target.Description,
-                    Connected = target.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up,
+                    Connected = target.OperationalStatus == OperationalStatus.Up,
                     Address = v4 == null ? null : v4.Address.ToString(),
                     Apipa = v4 != null && v4.Address.ToString().StartsWith("169.254.", StringComparison.Ordinal)
                 };

@@ -382,12 +382,9 @@ namespace NetRescue.Network
         {
             try
             {
-                var ip = IPAddress.Parse(address);
-                var gw = IPAddress.Parse(gateway);
-                var mk = IPAddress.Parse(mask);
-                var ipBytes = ip.GetAddressBytes();
-                var gwBytes = gw.GetAddressBytes();
-                var mkBytes = mk.GetAddressBytes();
+                var ipBytes = IPAddress.Parse(address).GetAddressBytes();
+                var gwBytes = IPAddress.Parse(gateway).GetAddressBytes();
+                var mkBytes = IPAddress.Parse(mask).GetAddressBytes();
                 if (ipBytes.Length != 4 || gwBytes.Length != 4 || mkBytes.Length != 4)
                 {
                     return true;

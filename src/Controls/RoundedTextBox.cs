@@ -104,7 +104,7 @@ internal sealed class RoundedTextBox : Control
     protected override void OnEnabledChanged(EventArgs e)
     {
         base.OnEnabledChanged(e);
-        _textBox.BackColor = Enabled ? Color.White : Color.FromArgb(248, 250, 253);
+        _textBox.BackColor = Enabled ? Color.White : Theme.SurfaceAlt;
         _textBox.ForeColor = Enabled ? Theme.Text : Theme.TextMuted;
         Invalidate();
     }
@@ -118,7 +118,7 @@ internal sealed class RoundedTextBox : Control
         // The 0.5 offset puts the 1px pen on pixel centres so the border is not clipped at the
         // edges.
         using var path = Theme.RoundedRectangle(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 8f);
-        using var fill = new SolidBrush(Enabled ? Color.White : Color.FromArgb(248, 250, 253));
+        using var fill = new SolidBrush(Enabled ? Color.White : Theme.SurfaceAlt);
         using var border = new Pen(_focused ? Theme.Primary : Theme.BorderStrong, _focused ? 1.5f : 1f);
 
         e.Graphics.FillPath(fill, path);

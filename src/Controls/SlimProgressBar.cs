@@ -43,7 +43,7 @@ internal sealed class SlimProgressBar : Control
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         Height = 8;
         Width = 160;
-        BackColor = Color.FromArgb(238, 242, 248);
+        BackColor = Theme.Divider;
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ internal sealed class StatusBarPanel : Panel
     public StatusBarPanel()
     {
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-        BackColor = Color.FromArgb(238, 242, 248);
+        BackColor = Theme.Divider;
     }
 
     /// <summary>

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 namespace NetRescue.Network
 {
